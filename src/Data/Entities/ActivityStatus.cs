@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class ActivityStatus : BaseEntity
+{
+    public static readonly Guid ActiveId = new("4b1c7e0a-0d52-4f0e-9a55-1a6f3c2b8e03");
+}

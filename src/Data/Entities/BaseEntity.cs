@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public abstract class BaseEntity
+{
+    public Guid? Id { get; set; }
+}

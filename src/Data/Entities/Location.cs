@@ -1,0 +1,7 @@
+namespace Shared.Data.Entities;
+
+public class Location : BaseEntity
+{
+    public static readonly Guid ProductionId = new("4b1c7e0a-0d52-4f0e-9a55-1a6f3c2b8e05");
+    public string? EggProducerCode { get; set; }
+}

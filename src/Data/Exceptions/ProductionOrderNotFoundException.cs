@@ -1,0 +1,3 @@
+namespace Shared.Data.Exceptions;
+
+public class ProductionOrderNotFoundException() : Exception("Production order not found.");

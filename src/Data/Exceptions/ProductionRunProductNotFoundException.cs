@@ -1,0 +1,3 @@
+namespace Shared.Data.Exceptions;
+
+public class ProductionRunProductNotFoundException() : Exception("ProductionRunProduct not found.");

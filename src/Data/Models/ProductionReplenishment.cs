@@ -1,0 +1,9 @@
+using Shared.Data.Entities;
+
+namespace Shared.Data.Models;
+
+public class ProductionReplenishment
+{
+    public required Product Product { get; set; }
+    public List<ProductionReplenishmentLine> Lines { get; set; } = [];
+}
