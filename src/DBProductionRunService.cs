@@ -516,7 +516,7 @@ public class DBProductionRunService(
                         };
                         documentLine.DocumentLineAllocations.Add(documentLineAllocation);
                     }
-                    documentLineAllocation.Quantity += 1;
+                    documentLineAllocation.Quantity += productPackagingLine.Quantity;
                     documentLine.Quantity = documentLine.DocumentLineAllocations.Sum(dla => dla.Quantity);
                 }
             }

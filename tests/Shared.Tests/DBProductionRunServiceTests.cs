@@ -184,7 +184,7 @@ public class DBProductionRunServiceTests : IDisposable
                     new()
                     {
                         ProductionOrderDocument = _order,
-                        ProductPackaging = new() { GTIN = Gtin, Quantity = 10, ProductPackagingLines = [new() { Product = _packagingMaterial, Quantity = 1 }] },
+                        ProductPackaging = new() { GTIN = Gtin, Quantity = 10, ProductPackagingLines = [new() { Product = _packagingMaterial, Quantity = 3 }] },
                         BOM = new() { FreshEggQuantity = 6, Lines = [new() { Product = _bomMaterial, ProductQuantity = 1 }] },
                     },
                 ],
@@ -218,7 +218,8 @@ public class DBProductionRunServiceTests : IDisposable
         var drawn = Assert.Single(bomMaterial.DocumentLineAllocations!);
         Assert.Equal((_smallUnit.Id, _smallUnitLot.Id, 20d), (drawn.OriginHandlingUnitId, drawn.LotId, drawn.Quantity));
 
-        Assert.Equal(2, Assert.Single(order.DocumentLines, dl => dl.ProductId == _packagingMaterial.Id).Quantity);
+        var packagingMaterial = Assert.Single(order.DocumentLines, dl => dl.ProductId == _packagingMaterial.Id);
+        Assert.Equal((3d * 50, 6d, 6d), (packagingMaterial.OrderedQuantity, packagingMaterial.Quantity, Assert.Single(packagingMaterial.DocumentLineAllocations!).Quantity));
     }
 
     async Task AssertNothingCountedAsync()
