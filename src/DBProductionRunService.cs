@@ -40,14 +40,12 @@ public class DBProductionRunService(
 
     public async Task<ProductionRun> FindUnfinishedByEggGraderIdAsync(Guid eggGraderId, string[]? includes = null)
     {
-        var productionRun = await _productionRunRepository.FindUnfinishedByEggGraderIdAsync(eggGraderId, includes);
-        return productionRun;
+        return await _productionRunRepository.FindUnfinishedByEggGraderIdAsync(eggGraderId, includes);
     }
 
     public async Task<List<ProductionRun>> GetUnfinishedAsync(string[]? includes = null)
     {
-        var productionRuns = await _productionRunRepository.GetUnfinishedAsync(includes);
-        return productionRuns;
+        return await _productionRunRepository.GetUnfinishedAsync(includes);
     }
 
     public override async Task<ProductionRun> SaveAsync(ProductionRun productionRun)
